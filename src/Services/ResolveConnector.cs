@@ -29,6 +29,7 @@ public class ResolveConnector
     }
 
     public bool IsPythonAvailable => _pythonPath != null;
+    public string? PythonPath => _pythonPath;
 
     /// <summary>
     /// Search order is the bundled runtime, then fixed install folders from newest to oldest, then

@@ -1,0 +1,10 @@
+namespace MiveVik.Services;
+
+public enum CaptureState
+{
+    Idle,
+    Capturing,
+    Success,
+    Warning,
+    Error
+}
