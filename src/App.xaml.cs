@@ -62,6 +62,8 @@ public partial class App : Application
         // Setup tray icon
         _trayIcon = (TaskbarIcon)FindResource("TrayIcon");
         _trayIcon.ContextMenu = CreateContextMenu();
+        // A left click on the icon opens the popup.
+        _trayIcon.TrayPopup = new TrayPopupView();
         // Double-click on the tray icon opens Settings, the same as the menu item.
         _trayIcon.TrayMouseDoubleClick += (_, _) => OpenSettings();
 
@@ -179,6 +181,7 @@ public partial class App : Application
         UpdateService.Instance.Dispose();
         _hotkeyManager?.Dispose();
         _trayIcon?.Dispose();
+        NotificationService.Cleanup();
         CaptureSettings.Instance.Save();
         base.OnExit(e);
     }

@@ -106,6 +106,9 @@ public partial class TrayPopupView : System.Windows.Controls.UserControl
 
     private void OnSettingsPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
+        // Any setting can change the output path or the warning switch.
+        UpdateOverwriteWarning();
+
         // Only these four fields are stored in a preset, so no other property affects the Update
         // button.
         if (e.PropertyName is "ShowName" or "IdtName" or "OdtName" or "NoteName")
@@ -215,6 +218,17 @@ public partial class TrayPopupView : System.Windows.Controls.UserControl
                 CaptureButton.IsEnabled = true;
                 break;
         }
+
+        // Refreshed on every state, so at open and when a capture ends.
+        UpdateOverwriteWarning();
+    }
+
+    private void UpdateOverwriteWarning()
+    {
+        var path = _settings.GenerateOutputPath();
+        OverwriteWarning.Visibility = _settings.WarnBeforeOverwrite && path != null && File.Exists(path)
+            ? System.Windows.Visibility.Visible
+            : System.Windows.Visibility.Collapsed;
     }
 
     private void UpdateShowInExplorer()
