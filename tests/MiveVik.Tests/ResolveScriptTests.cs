@@ -121,16 +121,19 @@ public class ResolveScriptTests : IDisposable
     [Fact]
     public async Task CaptureWithAutoDisable_RendersWithoutTheFlaggedNodes_ThenEnablesThemAgain()
     {
-        WriteState("20.1.0.12", Hald(), Node("Soft", true, "Gaussian Blur"), Generator());
+        var unknown = Node("Odd", true, "Custom FX");
+        unknown["gain"] = new JsonArray(0.5, 0.5, 0.5);
+        WriteState("20.1.0.12", Hald(), Node("Soft", true, "Gaussian Blur"), unknown, Generator());
         var output = Path.Combine(_dir, "auto.cube");
         var trigger = TriggerFileManager.BuildTriggerString(new TriggerContent { OutputPath = output });
 
         await _connector.CaptureWithAutoDisable(Convert.ToBase64String(Encoding.UTF8.GetBytes(trigger)), _lib);
 
-        Assert.True(File.Exists(output));
-        // The stand-in's render reports a spatial effect only when one was enabled.
+        // Neither flagged node took part in the render: no spatial warning, and no gain of 0.5.
+        Assert.Equal("1.000000 1.000000 1.000000", File.ReadLines(output).Last());
         Assert.Null(TriggerFileManager.ReadAndDeleteResponseFile());
         Assert.True((bool)ClipNode(1)["enabled"]!);
+        Assert.True((bool)ClipNode(2)["enabled"]!);
         Assert.False((bool)ClipNode(0)["enabled"]!);
     }
 
