@@ -39,7 +39,6 @@ namespace NetSparkleUpdater
     /// <summary>One appcast item: an RSS item whose enclosure carries the url and version.</summary>
     public class AppCastItem
     {
-        public string Title { get; init; } = "";
         public required Version Version { get; init; }
         public required string DownloadLink { get; init; }
     }
@@ -119,7 +118,6 @@ namespace NetSparkleUpdater
                         continue;
                     newer.Add(new AppCastItem
                     {
-                        Title = (string?)item.Element("title") ?? "",
                         Version = parsed,
                         DownloadLink = url
                     });
