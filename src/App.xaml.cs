@@ -181,8 +181,14 @@ public partial class App : Application
         UpdateService.Instance.Dispose();
         _hotkeyManager?.Dispose();
         _trayIcon?.Dispose();
-        NotificationService.Cleanup();
-        CaptureSettings.Instance.Save();
+        // The tray icon is set only after the settings were loaded. A duplicate instance never gets
+        // that far, and must not clear the running instance's toasts or save defaults over its
+        // settings.
+        if (_trayIcon != null)
+        {
+            NotificationService.Cleanup();
+            CaptureSettings.Instance.Save();
+        }
         base.OnExit(e);
     }
 }
