@@ -209,14 +209,15 @@ public class CaptureSettings : INotifyPropertyChanged
     public string SelectedPresetId
     {
         get => _selectedPresetId;
-        set => SetField(ref _selectedPresetId, value);
+        // The preset's template shapes the file name, so FilenamePreview changes with it.
+        set { SetField(ref _selectedPresetId, value); OnPropertyChanged(nameof(FilenamePreview)); }
     }
 
     private List<NamingPreset> _savedPresets = [NamingPreset.Default];
     public List<NamingPreset> SavedPresets
     {
         get => _savedPresets;
-        set => SetField(ref _savedPresets, value);
+        set { SetField(ref _savedPresets, value); OnPropertyChanged(nameof(FilenamePreview)); }
     }
 
     // ── File Safety ───────────────────────────────────────────────────────────
