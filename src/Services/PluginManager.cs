@@ -135,10 +135,10 @@ public class PluginManager : INotifyPropertyChanged
             UseShellExecute = true,
             WindowStyle = ProcessWindowStyle.Hidden
         };
-        var p = Process.Start(psi);
-        // Waits at most 30 seconds for the elevated copy.
-        p?.WaitForExit(30000);
-        if (p != null && p.ExitCode != 0)
+        using var p = Process.Start(psi);
+        // Waits at most 30 seconds for the elevated copy. A copy still running then has no exit
+        // code yet, so it is not reported as failed; CheckPluginStatus shows what is there.
+        if (p != null && p.WaitForExit(30000) && p.ExitCode != 0)
             throw new InvalidOperationException($"xcopy exited with code {p.ExitCode}");
     }
 
