@@ -36,8 +36,9 @@ public class UpdateService : IDisposable
     public async Task CheckForUpdatesAsync()
     {
         if (_sparkle == null) return;
-        var result = await _sparkle.CheckForUpdatesAtUserRequest(false);
-        // The update dialog appears only when an update is found. Every other status stays silent.
+        // The quiet check shows no UI of its own, so the update dialog below appears once, only
+        // when an update is found. Every other status stays silent.
+        var result = await _sparkle.CheckForUpdatesQuietly(false);
         if (result.Status == UpdateStatus.UpdateAvailable)
         {
             _sparkle.ShowUpdateNeededUI(result.Updates, isUpdateAlreadyDownloaded: false);

@@ -84,7 +84,7 @@ namespace NetSparkleUpdater
                         await Task.Delay(TimeSpan.FromDays(1), token);
                     while (!token.IsCancellationRequested)
                     {
-                        var result = await CheckForUpdatesAtUserRequest(false);
+                        var result = await CheckForUpdatesQuietly(false);
                         if (result.Status == UpdateStatus.UpdateAvailable)
                         {
                             if (ui != null) ui.Post(_ => ShowUpdateNeededUI(result.Updates, false), null);
@@ -98,10 +98,10 @@ namespace NetSparkleUpdater
         }
 
         /// <summary>
-        /// Reads the appcast and returns the items newer than the running program. A failed read
-        /// or an unreadable appcast gives CouldNotDetermine.
+        /// Reads the appcast and returns the items newer than the running program, showing no UI. A
+        /// failed read or an unreadable appcast gives CouldNotDetermine.
         /// </summary>
-        public async Task<UpdateInfo> CheckForUpdatesAtUserRequest(bool ignoreSkippedVersions)
+        public async Task<UpdateInfo> CheckForUpdatesQuietly(bool ignoreSkippedVersions)
         {
             try
             {
