@@ -136,7 +136,7 @@ public partial class SetupWizardWindow : Window
                 UpdateWizardLicenseUI();
                 break;
             case 2:
-                // Checks run again every time step 2 is shown, not just the first time.
+                // Checks run again every time step 2 is shown, unless a check is still running.
                 await RunPrerequisiteChecks();
                 break;
             case 3:
@@ -247,6 +247,10 @@ public partial class SetupWizardWindow : Window
 
     private async Task RunPrerequisiteChecks()
     {
+        // A disabled RecheckButton means a check is still running; revisiting step 2 then leaves
+        // that check to fill the list instead of starting a second one beside it.
+        if (!RecheckButton.IsEnabled)
+            return;
         RecheckButton.IsEnabled = false;
         RecheckButton.Content = "Checking...";
         // The rows are cleared first so that a re-check or revisit rebuilds the list instead of
