@@ -161,8 +161,11 @@ public class ResolveConnector
             using var process = Process.Start(psi) ?? throw new InvalidOperationException("Failed to start Python process");
 
             // One 30-second budget covers reading output and waiting for exit. When it expires,
-            // the OperationCanceledException branch below reports a timeout.
+            // the script and any child it started are killed, so nothing keeps acting on Resolve,
+            // and the OperationCanceledException branch below reports a timeout.
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+            // The kill runs on the timer's thread, where a throw would end the program.
+            using var kill = cts.Token.Register(() => { try { process.Kill(entireProcessTree: true); } catch { } });
             // Both streams are drained at the same time before waiting for exit, so a child that
             // fills one pipe cannot stall.
             var stdoutTask = process.StandardOutput.ReadToEndAsync(cts.Token);
