@@ -145,11 +145,11 @@ public class CaptureSettings : INotifyPropertyChanged
         set => SetField(ref _lutDescription, value);
     }
 
-    private int _nodeGraphType = 4;
+    private NodeGraphType _nodeGraphType = NodeGraphType.Auto;
     public NodeGraphType NodeGraphType
     {
-        get => (NodeGraphType)_nodeGraphType;
-        set => SetField(ref _nodeGraphType, (int)value);
+        get => _nodeGraphType;
+        set => SetField(ref _nodeGraphType, value);
     }
 
     private bool _exportDrx = false;
@@ -432,7 +432,7 @@ public class CaptureSettings : INotifyPropertyChanged
             LutDescription = loaded.LutDescription;
             // Writes the backing field directly, bypassing SetField, so no PropertyChanged is
             // raised for NodeGraphType on load.
-            _nodeGraphType = (int)loaded.NodeGraphType;  // Direct backing field access
+            _nodeGraphType = loaded.NodeGraphType;  // Direct backing field access
             ExportDrx = loaded.ExportDrx;
             DrxOutputDirectory = loaded.DrxOutputDirectory;
             ShowName = loaded.ShowName;
