@@ -68,16 +68,15 @@ public partial class App : Application
         _trayIcon.TrayMouseDoubleClick += (_, _) => OpenSettings();
 
         // Setup hotkey
-        var s = CaptureSettings.Instance;
         _hotkeyManager = new HotkeyManager();
         _hotkeyManager.HotkeyPressed += OnHotkeyPressed;
-        _hotkeyManager.Register(s.HotkeyModifiers, s.HotkeyVk);
+        _hotkeyManager.Register(settings.HotkeyModifiers, settings.HotkeyVk);
 
         // Initialize update checks
         UpdateService.Instance.Initialize();
 
         // Show wizard on first launch
-        if (!s.HasCompletedSetup)
+        if (!settings.HasCompletedSetup)
             ShowWizard();
     }
 
