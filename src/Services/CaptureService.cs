@@ -70,10 +70,10 @@ namespace MiveVik.Services
                 var triggerContent = new TriggerContent
                 {
                     OutputPath = outputPath,
-                    LutQuality = settings.LutQuality > 0 ? (int?)settings.LutQuality : null,
+                    LutQuality = settings.LutQuality > 0 ? settings.LutQuality : null,
                     LutTitle = !string.IsNullOrEmpty(settings.LutTitle) ? settings.LutTitle : null,
                     LutDescription = !string.IsNullOrEmpty(settings.LutDescription) ? settings.GenerateDescription() : null,
-                    DecimalPrecision = settings.UseCustomPrecision ? (int?)settings.DecimalPrecision : null,
+                    DecimalPrecision = settings.UseCustomPrecision ? settings.DecimalPrecision : null,
                     ClampOutput01 = settings.ClampOutput01
                 };
 
@@ -119,8 +119,7 @@ namespace MiveVik.Services
                                 var triggerString = TriggerFileManager.BuildTriggerString(triggerContent);
                                 var triggerBase64 = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(triggerString));
                                 await _connector.CaptureWithAutoDisable(triggerBase64, fusionscriptPath);
-                                var autoResult = await HandleSuccess(outputPath, filename, settings);
-                                return autoResult;
+                                return await HandleSuccess(outputPath, filename, settings);
                         }
                     }
                 }
