@@ -143,9 +143,7 @@ public partial class TrayPopupView : System.Windows.Controls.UserControl
 
     private void UpdateHotkeyLabel()
     {
-        uint mods = _settings.HotkeyModifiers;
-        uint vk = _settings.HotkeyVk;
-        HotkeyLabel.Text = HotkeyManager.FormatShortcut(mods, vk);
+        HotkeyLabel.Text = HotkeyManager.FormatShortcut(_settings.HotkeyModifiers, _settings.HotkeyVk);
     }
 
     private void UpdatePluginBanner()
@@ -344,9 +342,9 @@ public partial class TrayPopupView : System.Windows.Controls.UserControl
         if (pm.IsPluginInstalled)
         {
             // Disabled item acting as a status label, not an action.
-            var removeItem = new System.Windows.Controls.MenuItem { Header = "Plugin Installed" };
-            removeItem.IsEnabled = false;
-            menu.Items.Add(removeItem);
+            var statusItem = new System.Windows.Controls.MenuItem { Header = "Plugin Installed" };
+            statusItem.IsEnabled = false;
+            menu.Items.Add(statusItem);
 
             var showItem = new System.Windows.Controls.MenuItem { Header = "Show in Explorer" };
             showItem.Click += (_, _) => pm.OpenPluginsFolder();
