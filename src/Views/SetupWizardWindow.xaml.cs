@@ -334,8 +334,6 @@ public partial class SetupWizardWindow : Window
             HorizontalAlignment = HorizontalAlignment.Right
         };
         DockPanel.SetDock(detailText, Dock.Right);
-        header.Children.Insert(0, detailText);
-        header.Children.Remove(detailText);
         header.Children.Add(detailText);
 
         row.Children.Add(header);
