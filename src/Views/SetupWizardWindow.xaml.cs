@@ -86,13 +86,13 @@ public partial class SetupWizardWindow : Window
         // Load screenshots from assets
         try
         {
-            Screenshot1.Source = new BitmapImage(new Uri("pack://application:,,,/Assets/setuo_01.png", UriKind.Absolute));
+            Screenshot1.Source = new BitmapImage(new Uri("pack://application:,,,/Assets/setup_01.png", UriKind.Absolute));
         }
         catch { /* Image not found — skip */ }
 
         try
         {
-            Screenshot2.Source = new BitmapImage(new Uri("pack://application:,,,/Assets/setuo_02.png", UriKind.Absolute));
+            Screenshot2.Source = new BitmapImage(new Uri("pack://application:,,,/Assets/setup_02.png", UriKind.Absolute));
         }
         catch { /* Image not found — skip */ }
     }
